@@ -10,7 +10,6 @@
  * manual verification on the google provider freezes plan advances, provider switches and failure
  * counting.
  */
-using Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -18,11 +18,6 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.ComponentModel.DataAnnotations;
-using Dependency;
-using DAL.Queries;
-using Models;
-using ProjectCommon;
-using WABA;
 using System.Net.Http.Headers;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
@@ -35,10 +30,7 @@ using System.Management;
 using System.IO.Compression;
 using System.Net.Http;
 using System.Data.SqlTypes;
-using WAPIHelper;
-using WPPHelper.Model;
 using WASender.enums;
-using WASender.Const;
 
 namespace WASender
 {

@@ -15,7 +15,6 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using OpenQA.Selenium;
 using OpenQA.Selenium.Chrome;
-using ProjectCommon.component;
 using RestSharp;
 using System;
 using System.Data;
@@ -460,6 +459,7 @@ namespace WASender
         /// </summary>
         private void WebView_NavigationStarting(object sender, CoreWebView2NavigationStartingEventArgs e)
         {
+            if (_enrichmentRunning) return;
             var target = e?.Uri ?? "";
             if (_googleAbandonedForRun && target.IndexOf("google.", StringComparison.OrdinalIgnoreCase) >= 0)
             {
@@ -677,6 +677,7 @@ namespace WASender
         /// </summary>
         private async void WebView_NavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)
         {
+            if (_enrichmentRunning) return;
             var cycleAtStart = _pageCycleId;
             var epochAtStart = _navigationEpoch;
             var start = _currentCyclePageStart;

@@ -10,22 +10,15 @@
  */
 using System;
 using System.Linq;
-using Models;
 using FluentValidation;
 using HtmlAgilityPack;
 using OfficeOpenXml;
-using ProjectCommon;
-using AeroWizard;
-using TradeWright.UI.Forms;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
-using WAPIHelper;
-using WPPHelper;
 using System.Windows.Forms;
 using MaterialSkin.Controls;
 using WaAutoReplyBot;
-using MaterialSkin;
 using Newtonsoft.Json;
 using OpenQA.Selenium;
 using OpenQA.Selenium.Support.UI;

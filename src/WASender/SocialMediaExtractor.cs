@@ -7,7 +7,6 @@
  * resolve must come before apply. The constructor wires the help tooltips and a one-second
  * page-timeout timer, and the progress bar and status label report run state.
  */
-using AeroWizard;
 using HtmlAgilityPack;
 using Microsoft.Web.WebView2.WinForms;
 using Microsoft.Web.WebView2.Core;
@@ -26,11 +25,7 @@ using System.Windows.Forms;
 using Keys = System.Windows.Forms.Keys;
 using TimerControl = System.Windows.Forms.Timer;
 using WASender.enums;
-using WASender.Helpers;
-using WASender.Models;
 using WaAutoReplyBot;
-using WAPIHelper;
-using AppWAPIHelper = WAPIHelper.WAPIHelper;
 
 namespace WASender
 {
@@ -45,7 +40,10 @@ namespace WASender
             FinanceB2b,
             Job,
             ShortlyUnsupported,
-            General
+            General,
+            ConsumerProduct,
+            LocalService,
+            BusinessCompany
         }
 
         public int pageIndex = 0;
@@ -75,7 +73,15 @@ namespace WASender
             AdvancingPage,
             NavigatingNextPage,
             CompletedRun,
-            Stopped
+            Stopped,
+            Completed,
+            Failed,
+            Navigating,
+            WaitingForResultsPage,
+            GoogleChallengePending,
+            Parsing,
+            UpdatingGrid,
+            WaitingForResultsHtml
         }
         private readonly object _modelLock = new object();
         /// <summary>
@@ -134,7 +140,7 @@ namespace WASender
         /// Filled by ApplyCountryMapping from the chosen country entry.
         /// </summary>
         private List<string> _requestedMobilePrefixes = new List<string>();
-        private SearchProfile _activeSearchProfile = null;
+        private SearchProfile? _activeSearchProfile = null;
         private string _displayPrefix = "";
         private List<string> _keywordIntentTokens = new List<string>();
         private string _requestedLocation = "";
