@@ -33,6 +33,9 @@ namespace WASender
                 grid.DefaultCellStyle.ForeColor = LightText;
             }
 
+            var link = control as LinkLabel;
+            if (link != null) link.LinkColor = Color.LightSkyBlue;
+
             foreach (Control child in control.Controls)
             {
                 StyleControl(child);
