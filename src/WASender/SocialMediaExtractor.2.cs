@@ -590,6 +590,9 @@ namespace WASender
                 return false;
             }
             string digits = DigitsOnly(normalizedFormat);
+            // A number written with "+" or "00" already carries its own country code, so only
+            // the prefix match below may accept it; the local-number rules never apply to it.
+            bool international = rawCandidate.Trim().StartsWith("+", StringComparison.Ordinal) || DigitsOnly(rawCandidate).StartsWith("00", StringComparison.Ordinal);
             // Without a prefix filter, every well-formed number is accepted as formatted.
             if (_requestedMobilePrefixes == null || _requestedMobilePrefixes.Count == 0)
             {
@@ -611,7 +614,7 @@ namespace WASender
                 }
 
                 // Local number with leading 0: drop the zeros and add the country prefix
-                if (digits.StartsWith("0", StringComparison.Ordinal) && prefix.Length >= 2)
+                if (!international && digits.StartsWith("0", StringComparison.Ordinal) && prefix.Length >= 2)
                 {
                     // Example with prefix "971": "050 123 4567" gives digits "0501234567" and
                     // local "501234567" (9 digits), so the result is "+971501234567". A 1-digit
@@ -627,7 +630,7 @@ namespace WASender
                 }
 
                 // Local number without leading 0: add the country prefix when the length is plausible.
-                if (!digits.StartsWith(prefix, StringComparison.Ordinal) && digits.Length >= 8 && digits.Length <= 11)
+                if (!international && !digits.StartsWith(prefix, StringComparison.Ordinal) && digits.Length >= 8 && digits.Length <= 11)
                 {
                     // Applies to 8 to 11 digit numbers that do not start with the prefix,
                     // including zero-led ones the previous rule did not take. Each known prefix
@@ -707,7 +710,8 @@ namespace WASender
 
         /// <summary>
         /// Location text wins over prefixes, and matching is by substring, so "Dubai Marina" gives
-        /// "AE"; "bd" only counts as an exact match. Otherwise the first prefix in the list that is
+        /// "AE"; "bd" only counts as an exact match and "india" only as a whole word, so "Indiana"
+        /// is not India. Otherwise the first prefix in the list that is
         /// 971, 880, 91 or 92 decides. An empty result means unknown.
         /// </summary>
         private static string InferCountryIso2(List<string> prefixes, string location)
@@ -715,7 +719,7 @@ namespace WASender
             string loc = (location ?? "").Trim().ToLowerInvariant();
             if (loc.Contains("uae") || loc.Contains("united arab emirates") || loc.Contains("dubai") || loc.Contains("abu dhabi")) return "AE";
             if (loc.Contains("bangladesh") || loc == "bd") return "BD";
-            if (loc.Contains("india")) return "IN";
+            if (Regex.IsMatch(loc, @"\bindia\b")) return "IN";
             if (loc.Contains("pakistan")) return "PK";
 
             if (prefixes != null && prefixes.Count > 0)

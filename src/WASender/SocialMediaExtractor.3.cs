@@ -519,16 +519,18 @@ namespace WASender
             if (_currentSearchPlanIndex >= _searchPlans.Count)
                 return false;
             SearchQueryPlan plan = _searchPlans[_currentSearchPlanIndex];
-            // The provider is captured before ActivatePlan overwrites activeSearchProvider, so a
-            // change of provider can be detected below.
+            // The provider, switch reason and counters are captured before ActivatePlan
+            // overwrites activeSearchProvider and resets the counters, so a change of provider
+            // can be detected and reported below.
             string previousProvider = activeSearchProvider;
+            string switchReason = GetProviderSwitchReason(reason);
+            int usefulRows = _providerUsefulRows, contactHits = _providerContactHits;
             // navigate is false so the log lines below run before navigation, which starts with
             // the "next_plan" call at the end.
             ActivatePlan(_currentSearchPlanIndex, reason, false);
             if (!string.Equals(previousProvider, activeSearchProvider, StringComparison.OrdinalIgnoreCase))
             {
-                string switchReason = GetProviderSwitchReason(reason);
-                LogExtractor($"Provider switched from={previousProvider} to={activeSearchProvider} reason={switchReason} usefulRows={_providerUsefulRows} contactHits={_providerContactHits}");
+                LogExtractor($"Provider switched from={previousProvider} to={activeSearchProvider} reason={switchReason} usefulRows={usefulRows} contactHits={contactHits}");
                 _providerUsefulRows = 0;
                 _providerContactHits = 0;
             }
@@ -678,10 +680,12 @@ namespace WASender
             }
             // penalize foreign country
             string[] foreignCountries = { "bangladesh", "india", "pakistan", "brazil", "australia", "uae", "dubai", "nigeria", "kenya" };
-            // Each foreign name found subtracts 30 on its own, so two matches give -60.
+            // Each foreign name found subtracts 30 on its own, so two matches give -60. "uae" and
+            // "dubai" name the United Arab Emirates, so they are not foreign when it is selected.
             foreach (string foreign in foreignCountries)
             {
-                if (foreign != countryLower && combined.Contains(foreign))
+                string foreignCountry = foreign == "uae" || foreign == "dubai" ? "united arab emirates" : foreign;
+                if (foreignCountry != countryLower && combined.Contains(foreign))
                 {
                     score -= 30;
                     LogExtractor($"COUNTRY_MISMATCH_DETECTED foreign={foreign} selected={selectedCountry}");

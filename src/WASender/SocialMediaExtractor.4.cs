@@ -737,10 +737,11 @@ namespace WASender
         private string ExtractMobileFromText(string text) {
             if (string.IsNullOrWhiteSpace(text)) return "";
             var normalizedText = NormalizeUnicodeDigits(text);
-            // A match starts with an optional plus and a digit, has at least seven digits, spaces,
-            // dots, slashes or hyphens, and ends on a digit, so it is at least nine characters
-            // long. For example, "+55 11 91234-5678" matches whole.
-            var matches = Regex.Matches(normalizedText, @"(?:\+?\d[\d\s.\/-]{7,}\d)");
+            // A match starts with an optional plus and holds 8 to 15 digits, each after at most one
+            // space, dot, slash or hyphen (no line break), and never starts or ends inside a run
+            // of digits. For example, "+55 11 91234-5678" matches whole, and "050 123 4567 / 055
+            // 318 2046", "0501234567/0553182046" or two numbers on separate lines give two matches.
+            var matches = Regex.Matches(normalizedText, @"(?<!\d)\+?\d(?:(?:[^\S\r\n]|[.\/-])?\d){7,14}(?!\d)");
             foreach (Match m in matches) {
                 if (!m.Success) continue;
                 // The stripped form keeps a leading plus. For example, "+55 11 91234-5678" becomes

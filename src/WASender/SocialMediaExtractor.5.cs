@@ -672,7 +672,7 @@ namespace WASender
         /// Handles a finished navigation. The cycle id, epoch and page start are captured first,
         /// because the awaits below let a new navigation change them. The handler skips work when
         /// Google is abandoned, captures the HTML, and waits if a Google challenge is showing. A
-        /// provider mismatch becomes a page failure and a stale cycle is dropped. It then checks
+        /// stale cycle is dropped and a provider mismatch becomes a page failure. It then checks
         /// the results page, waits for links or a stable DOM, checks staleness again, and parses.
         /// </summary>
         private async void WebView_NavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)
@@ -694,10 +694,12 @@ namespace WASender
                 html = "";
                 if (webBrowser1?.CoreWebView2 != null)
                 {
-                    // ExecuteScriptAsync returns the script result JSON-encoded, so html holds a
-                    // quoted, escaped string literal rather than raw markup.
-                    html = await webBrowser1.CoreWebView2.ExecuteScriptAsync("document.documentElement.outerHTML;");
+                    // ExecuteScriptAsync returns the script result JSON-encoded, so it is decoded
+                    // into raw markup.
+                    html = Newtonsoft.Json.JsonConvert.DeserializeObject<string>(await webBrowser1.CoreWebView2.ExecuteScriptAsync("document.documentElement.outerHTML;"));
                 }
+                // Stored before the challenge check, which reads _lastPageHtml.
+                _lastPageHtml = html ?? "";
                 currentUrl = GetCurrentBrowserUrl();
                 if (string.Equals(activeSearchProvider, "google", StringComparison.OrdinalIgnoreCase) &&
                     (_googleChallengeActive || IsGoogleChallengeUrl(currentUrl) || IsGoogleChallengePage()))
@@ -706,8 +708,14 @@ namespace WASender
                     return;
                 }
 
-                // This check comes before the staleness check, so a mismatched URL triggers a page
-                // failure even when the cycle is already stale.
+                // A completion of an earlier navigation (a page move or provider switch came after
+                // it) is dropped before the provider check, so it cannot fail the current cycle.
+                if (cycleAtStart != _pageCycleId || epochAtStart != _navigationEpoch || e.NavigationId != _lastNavigationId)
+                {
+                    LogExtractor($"Navigation completed stale epoch cycleId={cycleAtStart}->{_pageCycleId} epoch={epochAtStart}->{_navigationEpoch} start={start}");
+                    return;
+                }
+
                 if (!IsUrlForProvider(currentUrl, activeSearchProvider))
                 {
                     _runProviderUrlMismatchCount++;
@@ -716,13 +724,6 @@ namespace WASender
                     return;
                 }
 
-                if (cycleAtStart != _pageCycleId || epochAtStart != _navigationEpoch)
-                {
-                    LogExtractor($"Navigation completed stale epoch cycleId={cycleAtStart}->{_pageCycleId} epoch={epochAtStart}->{_navigationEpoch} start={start}");
-                    return;
-                }
-
-                _lastPageHtml = html ?? "";
                 if (_googleAbandonedForRun)
                 {
                     LogExtractor("Parse ignored for abandoned Google cycleId=" + cycleAtStart);

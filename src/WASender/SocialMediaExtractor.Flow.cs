@@ -90,17 +90,14 @@ namespace WASender
         }
 
         /// <summary>
-        /// True when the page is the provider's results page. The HTML may still be the raw
-        /// ExecuteScriptAsync result (a quoted JSON string), which is decoded first. A Bing
-        /// verification page on a Bing search URL also counts, so the page hand-off can send it to
-        /// the Bing wait.
+        /// True when the page is the provider's results page. A Bing verification page on a Bing
+        /// search URL also counts, so the page hand-off can send it to the Bing wait.
         /// </summary>
         private bool IsProviderResultsPage(string provider, string url, string html)
         {
             try
             {
                 if (string.IsNullOrWhiteSpace(html)) return false;
-                if (html.StartsWith("\"")) html = JsonConvert.DeserializeObject<string>(html) ?? "";
                 var p = NormalizeProvider(provider);
                 if (p == "bing") return IsRealBingResultsPage(url, html) || (IsSearchResultsUrl(url, "bing") && IsBingChallengePage(html));
                 if (p == "yahoo") return IsRealYahooResultsPage(url, html);
@@ -185,7 +182,6 @@ namespace WASender
             }
             _processingCycleId = cycleId;
             html = html ?? "";
-            if (html.StartsWith("\"")) html = JsonConvert.DeserializeObject<string>(html) ?? "";
             string provider = NormalizeProvider(activeSearchProvider);
 
             if (provider == "bing" && IsBingChallengePage(html))

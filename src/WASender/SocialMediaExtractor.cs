@@ -468,10 +468,13 @@ namespace WASender
         {
             word = word.Trim();
             word = word.Replace("\r", "");
-            // Literal plus signs must be encoded before spaces become "+", or the new pluses would
+            // Literal percent signs go first, so the escapes below are not encoded again. Literal
+            // plus signs must be encoded before spaces become "+", or the new pluses would
             // be encoded too. Example: " c++ dev " trims to "c++ dev", becomes "c%2B%2B dev" and
-            // then "c%2B%2B+dev".
+            // then "c%2B%2B+dev". "&", "#" and "=" would end the query value, so they are encoded.
+            word = word.Replace("%", "%25");
             word = word.Replace("+", "%2B");
+            word = word.Replace("&", "%26").Replace("#", "%23").Replace("=", "%3D");
             word = word.Replace(" ", "+");   // <space> becomes a <plus>
             return word;
         }

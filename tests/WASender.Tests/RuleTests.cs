@@ -182,6 +182,7 @@ namespace WASender.Tests
         [InlineData("971", "050 123 4567", "+971501234567", "accepted_local_to_country")]
         [InlineData("91", "98765 43210", "+919876543210", "accepted_local_no_zero_prefix")]
         [InlineData("971", "98765432100", "", "prefix_mismatch")]
+        [InlineData("254", "+1 212 555 0199", "", "prefix_mismatch")]
         [InlineData("55", "11987654321", "+5511987654321", "accepted_local_no_zero_prefix")]
         [InlineData("55", "11187654321", "", "prefix_mismatch")]
         [InlineData("", "12345678", "+12345678", "accepted_no_prefix_filter")]
@@ -193,6 +194,16 @@ namespace WASender.Tests
             Assert.Equal(phone != "", Call("TryNormalizePhoneForRequestedRegion", args));
             Assert.Equal(phone, args[1]);
             Assert.Equal(reason, args[2]);
+        }
+
+        [Theory]
+        [InlineData("+44 20 7946 0958 / 050 123 4567")]
+        [InlineData("+442079460958/0501234567")]
+        [InlineData("+44 20 7946 0958\n050 123 4567")]
+        public void ExtractMobile_SplitsNumbersListedTogether(string text)
+        {
+            Set("_requestedMobilePrefixes", L("971"));
+            Assert.Equal("+971501234567", Call("ExtractMobileFromText", text));
         }
 
         [Theory]
@@ -236,6 +247,7 @@ namespace WASender.Tests
         [InlineData("Bakery", "+91 98765 43210", "Nairobi, KE", "Kenya", -40)]
         [InlineData("Bakery Accra", "", "ghana bakery, india", "Ghana", 35)]
         [InlineData("Bakery", "", "call +880 1711", "Ghana", -40)]
+        [InlineData("Bakery UAE Dubai", "", "", "United Arab Emirates", 25)]
         public void CountryScore_AddsAndSubtractsSignals(string title, string mobile, string snippet, string country, int score)
         {
             Assert.Equal(score, Call("CalculateCountryRelevanceScore", Row(title, null, "", mobile), snippet, "", country));
