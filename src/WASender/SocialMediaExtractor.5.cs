@@ -712,7 +712,7 @@ namespace WASender
                 // it) is dropped before the provider check, so it cannot fail the current cycle.
                 if (cycleAtStart != _pageCycleId || epochAtStart != _navigationEpoch || e.NavigationId != _lastNavigationId)
                 {
-                    LogExtractor($"Navigation completed stale epoch cycleId={cycleAtStart}->{_pageCycleId} epoch={epochAtStart}->{_navigationEpoch} start={start}");
+                    LogExtractor($"Navigation completed stale epoch cycleId={cycleAtStart}->{_pageCycleId} epoch={epochAtStart}->{_navigationEpoch} start={start} navigationId={e.NavigationId}->{_lastNavigationId}");
                     return;
                 }
 
