@@ -174,7 +174,7 @@ namespace WASender
         /// </summary>
         private async Task ParseAndHandlePageAsync(int cycleId, int epoch, int pageStart, string url, string html)
         {
-            if (!_runActive || !isStopped) return;
+            if (!_runActive || !keepRunning) return;
             if (cycleId != _pageCycleId || epoch != _navigationEpoch || _processingCycleId == cycleId)
             {
                 LogExtractor($"Parse dropped cycleId={cycleId}->{_pageCycleId} epoch={epoch}->{_navigationEpoch} processingCycleId={_processingCycleId} reason=stale_or_handled");

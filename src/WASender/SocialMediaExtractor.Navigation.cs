@@ -6,7 +6,7 @@
  * capture the page HTML, check that it belongs to the active provider and is a results page, then
  * hand it to the parser. Google challenges block parsing and page advance until Google is
  * abandoned and the provider is switched; Bing challenges are polled while the user verifies.
- * Shared flags such as _runActive, isStopped, _googleChallengeActive and _googleAbandonedForRun
+ * Shared flags such as _runActive, keepRunning, _googleChallengeActive and _googleAbandonedForRun
  * gate every step, and the completion helpers end the run when plans or providers run out.
  */
 using HtmlAgilityPack;
@@ -157,7 +157,7 @@ namespace WASender
 
         /// <summary>
         /// Polls every 2.5 seconds while the user clears a Bing verification in the browser. The
-        /// Start handler sets isStopped and _runActive to true together, so the loop runs only
+        /// Start handler sets keepRunning and _runActive to true together, so the loop runs only
         /// while the run is going. With a timeoutMs of 60000 there are at most 24 polls. Once the
         /// page is a real Bing results page and no longer a challenge, it parses the page here
         /// instead of waiting for NavigationCompleted. It then either requests the next page or
@@ -171,7 +171,7 @@ namespace WASender
 
             // elapsed counts only the delays and not the capture time, so the real wall time can
             // exceed timeoutMs.
-            while (elapsed < timeoutMs && _runActive && isStopped)
+            while (elapsed < timeoutMs && _runActive && keepRunning)
             {
                 await System.Threading.Tasks.Task.Delay(pollMs);
                 elapsed += pollMs;
@@ -197,7 +197,7 @@ namespace WASender
                         SetCycleState(ExtractorCycleState.Parsing, "bing_challenge_solved");
                         var parseResult = ParseCurrentResultsPage(_lastPageHtml, GetCurrentBrowserUrl());
                         // A run that was stopped during the parse adds nothing to the grid.
-                        if (!isStopped || !_runActive) return;
+                        if (!keepRunning || !_runActive) return;
 
                         SetCycleState(ExtractorCycleState.UpdatingGrid, "apply_parsed_rows");
                         // Rows are tagged with the cycle id and page start of the page that hit
@@ -272,7 +272,7 @@ namespace WASender
             _processingCycleId = -1;
             _cycleReason = "google_abandoned";
             LogExtractor("Google abandoned for run reason=" + reason + " challengeUrl=" + challengeUrl);
-            if (_runActive && isStopped && TryAdvanceToNextProvider("challenge_timeout"))
+            if (_runActive && keepRunning && TryAdvanceToNextProvider("challenge_timeout"))
             {
                 LogExtractor("Provider switched after Google challenge reason=" + reason + " nextProvider=" + activeSearchProvider + " requestedUrl=" + finalURL);
                 UpdateRunStatusMessage("Google blocked, " + activeSearchProvider.ToUpperInvariant() + " used");
@@ -428,11 +428,11 @@ namespace WASender
 
             // The old token is cancelled and replaced, and the run flags are set before
             // NavigateBrowser is called. NavigateBrowser returns at once unless _runActive and
-            // isStopped are both true.
+            // keepRunning are both true.
             startProgressBar();
             _runCts?.Cancel();
             _runCts = new CancellationTokenSource();
-            isStopped = true;
+            keepRunning = true;
             _runActive = true;
             _runStartedAtUtc = DateTime.UtcNow;
             pageIndex = 0;
@@ -504,7 +504,7 @@ namespace WASender
         /// </summary>
         private void NavigateBrowser()
         {
-            if (!_runActive || !isStopped)
+            if (!_runActive || !keepRunning)
             {
                 return;
             }

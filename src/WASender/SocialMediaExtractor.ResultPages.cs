@@ -37,14 +37,14 @@ namespace WASender
     public partial class SocialMediaExtractor : WaAutoReplyBot.MyMaterialForm
     {
         /// <summary>
-        /// Moves the run to the next page. It proceeds only when both _runActive and isStopped are
+        /// Moves the run to the next page. It proceeds only when both _runActive and keepRunning are
         /// true, refuses while a manual Google challenge is pending on the Google provider, and
         /// then waits ComputePageDelayMs before calling NavigateBrowser. If the delay is cancelled
         /// through _runCts, or throws for any other reason, the method returns without navigating,
         /// so a stopped run never issues one more request.
         /// </summary>
         private async Task AdvanceAndNavigateAsync(string reason) {
-            if (!_runActive || !isStopped) return;
+            if (!_runActive || !keepRunning) return;
             // Only Google paging is blocked by this check; with another provider active, a
             // leftover _googleChallengeActive flag does not stop paging. The cycle state is set to
             // GoogleChallengePending rather than AdvancingPage, so the page start is left
@@ -100,7 +100,7 @@ namespace WASender
             // From here the run is finished, and clearing both flags makes AdvanceAndNavigateAsync
             // refuse any further navigation.
             _runActive = false;
-            isStopped = false;
+            keepRunning = false;
             stopProgressbar();
             // A Failed end state leaves the campaign paused, and every other end state marks it
             // complete.

@@ -820,7 +820,7 @@ namespace WASender
         /// </summary>
         private void PageTimeoutTimer_Tick(object sender, EventArgs e)
         {
-            if (!_runActive || !isStopped)
+            if (!_runActive || !keepRunning)
                 return;
             
             // Do not timeout if waiting for manual Google challenge completion
@@ -853,7 +853,7 @@ namespace WASender
         /// </summary>
         private void HandlePageFailureAndContinue(string reason)
         {
-            if (!_runActive || !isStopped)
+            if (!_runActive || !keepRunning)
                 return;
             
             // Do not count page failures while waiting for manual Google challenge completion

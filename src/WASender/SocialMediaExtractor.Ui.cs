@@ -85,7 +85,7 @@ namespace WASender
             if (!_runActive) return;
             _runCts?.Cancel();
             _runActive = false;
-            isStopped = false;
+            keepRunning = false;
             StopPageTimeoutWatch();
             stopProgressbar();
             SetCycleState(ExtractorCycleState.Stopped, "user_stop");

@@ -53,9 +53,9 @@ namespace WASender
         public int WaitFrom = 3;
         public int WaitTo = 6;
         /// <summary>
-        /// Starts true, so a newly opened form counts as not running.
+        /// True while a run may go on: Stop and the end of a run clear it, and Start sets it again.
         /// </summary>
-        public bool isStopped = true;
+        public bool keepRunning = true;
         public bool IsLoading = false;
         /// <summary>
         /// Steps one page cycle moves through, from preparing and navigating to parsing, filtering
