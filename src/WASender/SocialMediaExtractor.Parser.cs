@@ -498,7 +498,7 @@ namespace WASender
                         // gets one more pass over the candidates. The first valid
                         // non-search-engine URL replaces both link fields and its source is marked
                         // with "_wrapper_recovered". Baidu links skip this check entirely.
-                        bool baiduWrapperRecovered = false;
+                        bool wrapperRecovered = false;
                         for (int nCand2 = 0; nCand2 < candidateHrefInfos.Count; nCand2++)
                         {
                             string nextRaw2 = candidateHrefInfos[nCand2].RawUrl;
@@ -509,7 +509,7 @@ namespace WASender
                                 parsedResult.link = nextNorm2;
                                 linkSource = candidateHrefInfos[nCand2].LinkSource + "_wrapper_recovered";
                                 sourceNodeType = candidateHrefInfos[nCand2].SourceNodeType;
-                                baiduWrapperRecovered = true;
+                                wrapperRecovered = true;
                                 LogExtractor("URL normalization provider=" + activeSearchProvider + " pageStart=" + _currentCyclePageStart + " raw=" + nextRaw2 + " normalized=" + nextNorm2 + " recoveredFrom=search_engine_wrapper");
                                 break;
                             }
@@ -517,7 +517,7 @@ namespace WASender
 
                         // Without a replacement the row is dropped before any contact extraction
                         // and is not counted in RowsWithLink.
-                        if (!baiduWrapperRecovered)
+                        if (!wrapperRecovered)
                         {
                             LogExtractor("RESULT_LINK_REJECTED provider=" + activeSearchProvider + " index=" + i + " reason=search_engine_link_after_normalization rawHref=" + ((parsedResult.link ?? "").Substring(0, Math.Min(120, (parsedResult.link ?? "").Length))));
                             continue;
