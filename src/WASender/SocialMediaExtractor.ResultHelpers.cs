@@ -560,16 +560,14 @@ namespace WASender
         {
             if (string.IsNullOrWhiteSpace(raw)) return "";
             string trimmed = raw.Trim();
-            bool hasPlus = trimmed.StartsWith("+", StringComparison.Ordinal);
             string digits = DigitsOnly(trimmed);
             if (string.IsNullOrWhiteSpace(digits)) return "";
             if (digits.StartsWith("00", StringComparison.Ordinal))
             {
                 digits = digits.Substring(2);
-                hasPlus = true;
             }
             if (digits.Length < 8 || digits.Length > 15) return "";
-            return (hasPlus ? "+" : "+") + digits;
+            return "+" + digits;
         }
 
         /// <summary>
