@@ -29,7 +29,7 @@ namespace WaAutoReplyBot
             {
                 CreateParams prams = base.CreateParams;
                 // OR-ing keeps every class style the base form already set.
-                prams.ClassStyle |= Convert.ToInt32(0x00020000);
+                prams.ClassStyle |= 0x00020000;
                 return prams;
             }
         }
