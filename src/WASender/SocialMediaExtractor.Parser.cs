@@ -205,7 +205,7 @@ namespace WASender
             }
             else
             {
-                // Google: només resultats orgànics reals.
+                // Google: real organic results only.
                 containers = SelectNodesList(
                     htmlDoc.DocumentNode,
                     "//div[@id='search']//div[contains(@class,'MjjYud') or contains(@class,'tF2Cxc') or (contains(@class,'Gx5Zad') and contains(@class,'EtOod'))]"
@@ -296,7 +296,7 @@ namespace WASender
                     string linkSource = "";
                     string sourceNodeType = "";
 
-                    // Capturar enllaços amb títols h3/h2 interns
+                    // Capture links with inner h3/h2 titles
                     List<HtmlNode> headingH3NodesInDiv = new List<HtmlNode>();
                     // The class-specific h3 alternative is already covered by the plain .//h3
                     // term. Only the first node returned is used as the title source.
@@ -491,7 +491,7 @@ namespace WASender
                         continue;
                     }
 
-                    // Rebutjar resultats que apuntin a URLs d'altres cercadors sense sortida canònica
+                    // Reject results that point at other search engines' URLs with no canonical target
                     if (IsSearchEngineLink(parsedResult.link) && !isBaidu)
                     {
                         // For non-Baidu providers, a link that still points at a search engine

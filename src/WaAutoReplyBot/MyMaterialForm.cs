@@ -40,7 +40,7 @@ namespace WaAutoReplyBot
             {
                 WASender.Utils.ApplyBlackTemplateStyling(this);
             }
-            catch { /* لا كراش أثناء التصميم أو عند فشل التطبيق */ }
+            catch { /* no crash in the designer or when the styling fails */ }
         }
 
         protected bool IsInDesignMode()
