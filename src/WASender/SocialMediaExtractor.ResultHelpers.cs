@@ -559,8 +559,7 @@ namespace WASender
         private static string NormalizePhoneCandidate(string raw)
         {
             if (string.IsNullOrWhiteSpace(raw)) return "";
-            string trimmed = raw.Trim();
-            string digits = DigitsOnly(trimmed);
+            string digits = DigitsOnly(raw);
             if (string.IsNullOrWhiteSpace(digits)) return "";
             if (digits.StartsWith("00", StringComparison.Ordinal))
             {
